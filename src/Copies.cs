@@ -80,7 +80,7 @@ static class Copies {
             // Never a folder carrying the publisher tools.
             && !Directory.Exists(Path.Combine(f, "tools", "cachyos-publisher"))
             // Under test, only folders inside the test home.
-            && (!Testing || f.StartsWith(Clean(TestHome) + "\\", StringComparison.OrdinalIgnoreCase)))
+            && (!Testing || f.StartsWith(Clean(TestHome) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
             .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 
@@ -88,13 +88,13 @@ static class Copies {
     private static string Clean(string f)
     {
         if (string.IsNullOrEmpty(f)) return "";
-        try { return Path.GetFullPath(f).TrimEnd('\\'); }
+        try { return Path.GetFullPath(f).TrimEnd(Path.DirectorySeparatorChar); }
         catch (Exception) { return ""; }
     }
 
     private static bool Inside(string path, IEnumerable<string> folders)
     {
-        return path != null && folders.Any(f => path.StartsWith(Clean(f) + "\\", StringComparison.OrdinalIgnoreCase));
+        return path != null && folders.Any(f => path.StartsWith(Clean(f) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
     }
 
     // Running Pokédex processes inside the given folders. Waits for each to
@@ -129,7 +129,12 @@ static class Copies {
 
     // ---- Shortcuts (WScript.Shell) --------------------------------------
 
-    private static object Shell() { return Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")); }
+    // Mono has no COM: there the stand-in from stubs/WScriptShell makes the shortcuts.
+    private static object Shell()
+    {
+        try { return Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")); }
+        catch (NotImplementedException) { return Activator.CreateInstance(Type.GetType("WScriptShell.Shell, WScriptShell", true)); }
+    }
 
     public static string ShortcutTarget(string lnk)
     {

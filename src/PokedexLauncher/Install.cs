@@ -208,7 +208,7 @@ internal class InstallJob
 
     private void Extract(List<ZipArchiveEntry> entries, Action<string, double> progress)
     {
-        string root = Path.GetFullPath(target).TrimEnd('\\') + "\\";
+        string root = Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         // app\ is cleared first, trying a few times while something still
         // holds it; the rest is written over in place. Crash logs\ and
         // setup\ in the package are never written.
@@ -225,7 +225,7 @@ internal class InstallJob
             done++;
             string rel = Rel(entry);
             if (rel == "" || rel.StartsWith("Crash logs/") || rel.StartsWith("setup/")) continue;   // never the person's
-            string full = Path.GetFullPath(Path.Combine(target, rel.Replace('/', '\\')));
+            string full = Path.GetFullPath(Path.Combine(target, rel.Replace('/', Path.DirectorySeparatorChar)));
             if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase)) continue;            // nothing leaves the folder
             Directory.CreateDirectory(Path.GetDirectoryName(full));
             entry.ExtractToFile(full, true);

@@ -266,7 +266,7 @@ static class Launcher
             int files = 0;
             foreach (string name in resources)
             {
-                string to = Path.Combine(stage, name.Replace('/', '\\'));
+                string to = Path.Combine(stage, name.Replace('/', Path.DirectorySeparatorChar));
                 Directory.CreateDirectory(Path.GetDirectoryName(to));
                 using (var from = self.GetManifestResourceStream(name))
                 using (var output = File.Create(to)) from.CopyTo(output);
@@ -310,7 +310,7 @@ static class Launcher
             if (!File.Exists(Path.Combine(dir, "complete.txt"))) return false;
             foreach (string name in names)
             {
-                var f = new FileInfo(Path.Combine(dir, name.Replace('/', '\\')));
+                var f = new FileInfo(Path.Combine(dir, name.Replace('/', Path.DirectorySeparatorChar)));
                 using (var s = asm.GetManifestResourceStream(name))
                     if (!f.Exists || f.Length != s.Length) return false;
             }
@@ -382,7 +382,7 @@ static class Launcher
     public static string Full(string path)
     {
         if (string.IsNullOrEmpty(path)) return "";
-        try { return Path.GetFullPath(path).TrimEnd('\\'); }
+        try { return Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar); }
         catch (Exception) { return ""; }
     }
 
@@ -395,7 +395,7 @@ static class Launcher
     public static bool Inside(string path, string folder)
     {
         string f = Full(folder);
-        return f != "" && Full(path).StartsWith(f + "\\", StringComparison.OrdinalIgnoreCase);
+        return f != "" && Full(path).StartsWith(f + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
     }
 
     // Retries for a while: the target may still be held by a copy that is closing.
