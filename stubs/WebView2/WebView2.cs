@@ -277,21 +277,22 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     using Microsoft.Web.WebView2.Core;
 
-    // Shows the page's local address, which opens it in the system's browser.
+    // Shows the page's local address, which opens it in the system's browser when clicked.
     public class WebView2 : Control
     {
-        readonly LinkLabel link = new LinkLabel
+        readonly Label link = new Label
         {
             Dock = DockStyle.Fill,
             TextAlign = ContentAlignment.MiddleCenter,
-            LinkColor = Color.LightSkyBlue,
-            ForeColor = Color.Gainsboro
+            ForeColor = Color.LightSkyBlue,
+            Cursor = Cursors.Hand
         };
+        string address;
 
         public WebView2()
         {
             Controls.Add(link);
-            link.LinkClicked += (s, e) => Process.Start(new ProcessStartInfo((string)e.Link.LinkData) { UseShellExecute = true });
+            link.Click += (s, e) => { if (address != null) Process.Start("xdg-open", address); };
         }
 
         public Color DefaultBackgroundColor
@@ -310,10 +311,8 @@ namespace Microsoft.Web.WebView2.WinForms
 
         internal void ShowAddress(string address)
         {
-            const string intro = "The page is at ";
-            link.Text = intro + address;
-            link.Links.Clear();
-            link.Links.Add(intro.Length, address.Length, address);
+            this.address = address;
+            link.Text = "The page is at " + address;
         }
 
         protected override void Dispose(bool disposing)
