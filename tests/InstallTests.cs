@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using Xunit;
 
 // Installing, reading the feeds and uninstalling a Pokédex copy (issue 5).
@@ -77,7 +76,7 @@ public class InstallTests : TestHome
             Assert.Equal(0, CopyUninstaller.Run(new[] { "/uninstall", "/silent", purge, "/dir", folder }, true));
             Assert.False(Directory.Exists(folder));
             Assert.Null(Registered(Copies.UninstallKey(false), "InstallLocation"));
-            Assert.Empty(Copies.ShortcutDirs().Where(d => File.Exists(Path.Combine(d, "Pokédex.lnk"))));
+            Assert.DoesNotContain(Copies.ShortcutDirs(), d => File.Exists(Path.Combine(d, "Pokédex.lnk")));
             Assert.Equal(purge == "", File.Exists(settings));
         }
         Assert.Equal(1, CopyUninstaller.Run(new[] { "/uninstall", "/silent", "/dir", Dir }, true));
