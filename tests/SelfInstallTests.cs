@@ -57,7 +57,7 @@ public class SelfInstallTests : TestHome
         using (var launcher = StartLauncher(Launcher.InstalledExe, Path.Combine(Dir, "temp"), port, "--installed", "--no-setup"))
             try
             {
-                site.Files["l.exe"] = update;
+                site.Put("l.exe", update);
                 site.Put("latest.json", LauncherFeed(update, update.Length, Sha256(update)));
                 var page = new Page(port);
                 Assert.True(Within(30, () => { try { page.Post("{\"type\":\"ready\"}"); return true; } catch (System.Net.WebException) { return false; } }));
@@ -76,7 +76,7 @@ public class SelfInstallTests : TestHome
         var install = typeof(SelfUpdate).GetMethod("Install", BindingFlags.NonPublic | BindingFlags.Static);
         using (var site = new Site())
         {
-            site.Files["l.exe"] = update;
+            site.Put("l.exe", update);
             foreach (var (feed, refusal) in new[] {
                 (LauncherFeed(update, update.Length + 1, Sha256(update)), "the download is " + update.Length + " bytes, not " + (update.Length + 1)),
                 (LauncherFeed(update, update.Length, new string('0', 64)), "the download came through damaged") })

@@ -85,8 +85,8 @@ public abstract class TestHome
     public static string Feed(Site site, string version, byte[] zip, string sha256 = null)
     {
         int half = zip.Length / 2;
-        site.Files["r/" + version + ".1"] = zip.Take(half).ToArray();
-        site.Files["r/" + version + ".2"] = zip.Skip(half).ToArray();
+        site.Put("r/" + version + ".1", zip.Take(half).ToArray());
+        site.Put("r/" + version + ".2", zip.Skip(half).ToArray());
         return new JavaScriptSerializer().Serialize(new Dictionary<string, object>
         {
             { "version", version }, { "date", "2026-12-01" }, { "notes", "n" },
@@ -130,7 +130,7 @@ public abstract class TestHome
 // The Pokédex website, serving the files a test made on 127.0.0.1.
 public class Site : IDisposable
 {
-    public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
+    readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
     readonly HttpListener listener = new HttpListener();
 
     public Site()
@@ -145,7 +145,7 @@ public class Site : IDisposable
                 {
                     var c = listener.GetContext();
                     byte[] body;
-                    lock (Files) Files.TryGetValue(c.Request.Url.AbsolutePath.TrimStart('/'), out body);
+                    lock (files) files.TryGetValue(c.Request.Url.AbsolutePath.TrimStart('/'), out body);
                     if (body == null) c.Response.StatusCode = 404;
                     else c.Response.OutputStream.Write(body, 0, body.Length);
                     c.Response.Close();
@@ -155,7 +155,10 @@ public class Site : IDisposable
         }) { IsBackground = true }.Start();
     }
 
-    public void Put(string name, string text) { lock (Files) Files[name] = Encoding.UTF8.GetBytes(text); }
+    // Written while the listener's thread reads, so always under the lock.
+    public void Put(string name, byte[] body) { lock (files) files[name] = body; }
+
+    public void Put(string name, string text) { Put(name, Encoding.UTF8.GetBytes(text)); }
 
     public void Dispose() { listener.Close(); }
 }
