@@ -55,9 +55,12 @@ internal class InstallJob
     /// there. Returns false once the line has to finish what it started.
     public bool Cancel()
     {
-        if (PastCancel) return false;
-        Cancelled = true;
-        lock (requestLock) { if (current != null) { try { current.Abort(); } catch (Exception) { } } }
+        lock (requestLock)
+        {
+            if (PastCancel) return false;
+            Cancelled = true;
+            if (current != null) { try { current.Abort(); } catch (Exception) { } }
+        }
         return true;
     }
 
@@ -74,7 +77,7 @@ internal class InstallJob
 
         Launcher.Log("Installing " + AppName + " " + feed.Version + " to " + target);
         string zip = Download(progress);
-        PastCancel = true;        // nothing that follows can be left half there
+        lock (requestLock) PastCancel = true;        // nothing that follows can be left half there
         if (Cancelled) { try { File.Delete(zip); } catch (Exception) { } throw new OperationCanceledException(); }
 
         using (var archive = ZipFile.OpenRead(zip))

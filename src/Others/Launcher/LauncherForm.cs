@@ -93,7 +93,7 @@ class LauncherForm : Form
 	// snapping and an accurate "is maximised" answer from Windows.
 	protected override CreateParams CreateParams
 	{
-		get { var p = base.CreateParams; p.ClassStyle |= 0x00020000; p.Style |= 0x000B0000; return p; }
+		get { var p = base.CreateParams; p.ClassStyle |= 0x00020000; p.Style |= 0x000F0000; return p; }
 	}
 
 	protected override void OnHandleCreated(EventArgs e)
@@ -1045,7 +1045,7 @@ class LauncherForm : Form
 			Ui(() =>
 			{
 				playing--;
-				ComeBack(); // the launcher's window comes back once the Pokédex is closed
+				if (playing <= 0) ComeBack(); // the launcher's window comes back once the last Pokédex is closed
 				if (pageReady && job == null) SendState();
 			});
 		}) { IsBackground = true }.Start(); // nothing else is waiting for this process to end
