@@ -101,7 +101,7 @@ internal class FeedSet {
         try {
             var req = (HttpWebRequest)WebRequest.Create(Launcher.Site + name + "?t=" + DateTime.UtcNow.Ticks);   // cache-busting: caches must not serve old data
             req.Timeout = timeoutMs; req.ReadWriteTimeout = timeoutMs;
-            req.UserAgent = "PokedexLauncher/1.0.0 (Windows)";
+            req.UserAgent = Launcher.UserAgent;
             req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             using (var resp = req.GetResponse())
             using (var reader = new System.IO.StreamReader(resp.GetResponseStream(), Encoding.UTF8)) { f.Text = reader.ReadToEnd(); }

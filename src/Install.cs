@@ -130,7 +130,7 @@ internal class InstallJob
                     try
                     {
                         var request = (HttpWebRequest)WebRequest.Create(piece.Key.StartsWith("https://") ? piece.Key : Launcher.Site + piece.Key);
-                        request.UserAgent = "PokedexLauncher/1.0.0 (Windows)";
+                        request.UserAgent = Launcher.UserAgent;
                         request.Timeout = 30000;
                         request.ReadWriteTimeout = 30000;
                         lock (requestLock)

@@ -360,7 +360,7 @@ static class Launcher
             if (parts.Length > 2 && parts[2] == "hidden")
                 return Native.PostMessage(h, WmComeBack, IntPtr.Zero, IntPtr.Zero);
             if (!Native.IsWindowVisible(h)) return false;
-            if (Native.IsIconic(h)) Native.ShowWindow(h, 9); // SW_RESTORE
+            if (Native.IsIconic(h)) Native.ShowWindow(h, Native.SW_RESTORE);
             Native.SetForegroundWindow(h);
             return true;
         }

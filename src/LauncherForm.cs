@@ -72,7 +72,7 @@ class LauncherForm : Form
 		Current = this;
 		this.uiFolder = uiFolder;
 		this.devUi = devUi;
-		Text = "Pokédex Launcher";
+		Text = Launcher.Title;
 		// No window frame at all: the title bar and buttons are on the page itself
 		// (with the Pokédex's own minimise, maximise and close). Actual windows keep
 		// their resize and snapping from the edges (sizing border, no title bar).
@@ -227,7 +227,7 @@ class LauncherForm : Form
 				catch (Exception ex) { Launcher.Log("Rescaling the window failed: " + ex.Message); }
 				m.Result = IntPtr.Zero;
 				return;
-			case 0x447: // the launcher's own message: the hidden window comes back on the screen
+			case Launcher.WmComeBack: // the launcher's own message: the hidden window comes back on the screen
 				ComeBack();
 				return;
 		}
@@ -362,7 +362,7 @@ class LauncherForm : Form
 			Launcher.Log("The WebView2 Runtime isn't installed");
 			if (MessageBox.Show(Launcher.T("The Pokédex Launcher needs the Microsoft Edge WebView2 Runtime (Windows 11 has it already).\r\n\r\nOpen its download page?",
 					"El Pokédex Launcher necesita Microsoft Edge WebView2 Runtime (Windows 11 ya lo tiene).\r\n\r\n¿Abrir su página de descarga?"),
-					"Pokédex Launcher", MessageBoxButtons.YesNo, MessageBoxIcon.Error) == DialogResult.Yes)
+					Launcher.Title, MessageBoxButtons.YesNo, MessageBoxIcon.Error) == DialogResult.Yes)
 				Browse("https://developer.microsoft.com/microsoft-edge/webview2/");
 			Close();
 			return;
@@ -372,7 +372,7 @@ class LauncherForm : Form
 			Launcher.Log("WebView2 couldn't start: " + e);
 			Launcher.ForgetRuntime(e);
 			MessageBox.Show(Launcher.T("The Pokédex Launcher couldn't start:\r\n", "El Pokédex Launcher no pudo arrancar:\r\n") + e.Message,
-				"Pokédex Launcher", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				Launcher.Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
 			Close();
 			return;
 		}
@@ -437,7 +437,7 @@ class LauncherForm : Form
 		{
 			Launcher.Log("Setting up the page failed: " + e);
 			MessageBox.Show(Launcher.T("The Pokédex Launcher couldn't start:\r\n", "El Pokédex Launcher no pudo arrancar:\r\n") + e.Message,
-				"Pokédex Launcher", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				Launcher.Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
 			Close();
 		}
 	}
@@ -680,7 +680,7 @@ class LauncherForm : Form
 	Dictionary<string, object> BuildState()
 	{
 		var launcher = new Dictionary<string, object>();
-		launcher["version"] = "1.0.0";
+		launcher["version"] = Launcher.Version;
 		launcher["path"] = Path.GetDirectoryName(Launcher.Exe);
 		launcher["installed"] = Launcher.IsInstalledCopy;
 		launcher["testing"] = Copies.Testing;
@@ -896,7 +896,7 @@ class LauncherForm : Form
 			"If you install the official Pokédex next to it, all of that stays with the official Pokédex, and Pokédex Beta starts again with settings of its own (it isn't removed).\r\n\r\nInstall the official Pokédex?",
 			"Pokédex Beta ocupó el lugar del Pokédex oficial en este PC, así que tiene tus ajustes, favoritos, Pokémon capturados y equipos:\r\n" + list +
 			"Si instalas el Pokédex oficial a su lado, todo eso se queda con el Pokédex oficial, y Pokédex Beta vuelve a empezar con ajustes propios (no se quita).\r\n\r\n¿Instalar el Pokédex oficial?");
-		return MessageBox.Show(this, question, "Pokédex Launcher", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
+		return MessageBox.Show(this, question, Launcher.Title, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
 	}
 
 	void StartInstall(bool beta, ChannelFeed feed, List<string> separate)
@@ -979,7 +979,7 @@ class LauncherForm : Form
 		if (closeWhenIdle)
 		{
 			if (failure != null) // the launcher was asked to close while this install ran: it closes now, and the person should know why the Pokédex isn't there
-				MessageBox.Show(this, Launcher.T("The Pokédex wasn't installed: ", "El Pokédex no se instaló: ") + failure, "Pokédex Launcher", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				MessageBox.Show(this, Launcher.T("The Pokédex wasn't installed: ", "El Pokédex no se instaló: ") + failure, Launcher.Title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
 			Close();
 		}
 	}

@@ -31,7 +31,7 @@ static class LauncherUninstaller {
             if (!silent && MessageBox.Show(Launcher.T(
                     "Remove the Pokédex Launcher from this PC?\r\n\r\nThe Pokédex itself stays, with your settings, favourites and caught Pokémon.",
                     "¿Quitar el Pokédex Launcher de este PC?\r\n\r\nEl Pokédex se queda, con tus ajustes, favoritos y Pokémon capturados."),
-                    "Pokédex Launcher", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                    Launcher.Title, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 return 0;
 
             CloseLaunchers(args);                                                        // a copy still running would lock its own files
@@ -40,7 +40,7 @@ static class LauncherUninstaller {
 
             // Our shortcuts (but never a Pokédex Launcher.exe of one of the user's own).
             foreach (string dir in Copies.ShortcutDirs()) {
-                string lnk = Path.Combine(dir, "Pokédex Launcher.lnk");
+                string lnk = Path.Combine(dir, Launcher.ShortcutName);
                 string target = Copies.ShortcutTarget(lnk);
                 try { if (target != null && Launcher.Inside(target, Launcher.InstallDir)) File.Delete(lnk); }
                 catch (Exception) { }
@@ -62,7 +62,7 @@ static class LauncherUninstaller {
                     : Launcher.T("Some of the launcher's files couldn't be deleted. You can delete them yourself:\r\n",
                                  "Algunos archivos del launcher no se pudieron borrar. Puedes borrarlos tú:\r\n")
                       + Launcher.InstallDir + "\r\n" + Launcher.DataDir,
-                    "Pokédex Launcher");
+                    Launcher.Title);
             return (filesGone && dataGone) ? 0 : 1;
         } finally {
             Launcher.DeleteSelfLater("PokedexLauncherUninstall-");

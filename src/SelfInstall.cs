@@ -30,9 +30,9 @@ static class SelfInstall
             if (mine) Launcher.CopyFile(Launcher.Exe, installed);
             else Launcher.Log("A newer launcher (" + there + ") is installed already; opening that one");
 
-            Copies.MakeShortcut(Path.Combine(Copies.StartMenu, "Pokédex Launcher.lnk"), installed, Description);
+            Copies.MakeShortcut(Path.Combine(Copies.StartMenu, Launcher.ShortcutName), installed, Description);
             if (Launcher.Settings.DesktopShortcut)
-                Copies.MakeShortcut(Path.Combine(Copies.Desktop, "Pokédex Launcher.lnk"), installed, Description);
+                Copies.MakeShortcut(Path.Combine(Copies.Desktop, Launcher.ShortcutName), installed, Description);
 
             Register(installed, mine ? here : there);
             Launcher.Log((mine ? "Installed the launcher in " : "Kept the newer launcher in ") + dir
@@ -69,7 +69,7 @@ static class SelfInstall
     // at the installed copy or at this one.
     public static void DesktopShortcut(bool on)
     {
-        string link = Path.Combine(Copies.Desktop, "Pokédex Launcher.lnk");
+        string link = Path.Combine(Copies.Desktop, Launcher.ShortcutName);
         if (on)
         {
             if (File.Exists(Launcher.InstalledExe)) Copies.MakeShortcut(link, Launcher.InstalledExe, Description);
