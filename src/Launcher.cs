@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -255,9 +256,9 @@ static class Launcher
         string root = Path.Combine(DataDir, "runtime");
         string ours = Path.Combine(root, tag);
 
-        string[] resources = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(
-            self.GetManifestResourceNames(),
-            n => (n.StartsWith("ui/") || n.StartsWith("bin/")) && !System.Linq.Enumerable.Contains(n.Split('/'), "..")));
+        string[] resources = self.GetManifestResourceNames()
+            .Where(n => (n.StartsWith("ui/") || n.StartsWith("bin/")) && !n.Split('/').Contains(".."))
+            .ToArray();
 
         runtimeDir = ours;
         if (!Intact(self, ours, resources))
@@ -369,7 +370,7 @@ static class Launcher
 
     public static bool Has(string[] args, string flag)
     {
-        return System.Linq.Enumerable.Any(args, a => string.Equals(a, flag, StringComparison.OrdinalIgnoreCase));
+        return args.Any(a => string.Equals(a, flag, StringComparison.OrdinalIgnoreCase));
     }
     public static string Arg(string[] args, string flag)
     {

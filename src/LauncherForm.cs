@@ -1024,10 +1024,9 @@ class LauncherForm : Form
 		}
 		else
 		{
-			var game2 = "--game=" + game;
 			var layout = Launcher.Settings.Layout; // a layout forced by the settings (Launcher.Pokedex.Layout)
 			var layoutArg = (layout == "keep" || layout == null) ? "" : " --layout=" + layout;
-			var args = game2 + layoutArg + (update ? " --update" : "");
+			var args = "--game=" + game + layoutArg + (update ? " --update" : "");
 			var start = new ProcessStartInfo(exists.Exe, args) { WorkingDirectory = exists.Folder, UseShellExecute = false };
 			// Asked by the page (not by this program): the Pokédex would otherwise
 			// remember the devtools port and its WebSocket keys, and a devcopy of its own.

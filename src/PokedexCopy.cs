@@ -94,10 +94,8 @@ internal class PokedexCopy {
     public static Process RunningIn(string folder) {
         Process found = null;
         foreach (var p in Process.GetProcessesByName("Pokedex")) {
-            string path;
             try {
-                path = p.MainModule.FileName;
-                if (found == null && Launcher.Inside(path, folder)) { found = p; continue; }
+                if (found == null && Launcher.Inside(p.MainModule.FileName, folder)) { found = p; continue; }
             } catch (Exception) { }   // no rights to look at this one
             p.Dispose();
         }

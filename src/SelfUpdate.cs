@@ -100,17 +100,14 @@ static class SelfUpdate
         // old file goes away once nothing has it open. The Start Menu entry
         // points at this path, so the next start opens the new copy.
         string installed = Launcher.InstalledExe;
-        bool tookLock = false;
-        try
+        // Taken so two swaps cannot move the same files at once.
+        lock (SwapLock)
         {
-            // Taken so two swaps cannot move the same files at once.
-            Monitor.Enter(SwapLock, ref tookLock);
             if (File.Exists(OldExe)) File.Delete(OldExe);
             File.Move(installed, OldExe);
             try { File.Move(NewExe, installed); }
             catch (Exception) { File.Move(OldExe, installed); throw; }
         }
-        finally { if (tookLock) Monitor.Exit(SwapLock); }
 
         try { SelfInstall.Register(installed, found); }
         catch (Exception e) { Launcher.Log("The Installed apps entry wasn't updated: " + e.Message); }
