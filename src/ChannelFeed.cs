@@ -40,12 +40,12 @@ internal class ChannelFeed {
                 feed.Pieces.Add(new KeyValuePair<string, long>((string)parts[0], Convert.ToInt64(parts[1])));
             }
         }
-        var lu = Get(root, "launcher") as Dictionary<string, object>;
-        if (lu != null && Get(lu, "url") is string && Get(lu, "version") is string) {
-            feed.LauncherUrl = (string)lu["url"];
-            feed.LauncherVersion = (string)lu["version"];
-            feed.LauncherSha256 = Get(lu, "sha256") as string;
-            try { feed.LauncherSize = Convert.ToInt64(Get(lu, "size") ?? 0); } catch (Exception) { }
+        var launcher = Get(root, "launcher") as Dictionary<string, object>;
+        if (launcher != null && Get(launcher, "url") is string && Get(launcher, "version") is string) {
+            feed.LauncherUrl = (string)launcher["url"];
+            feed.LauncherVersion = (string)launcher["version"];
+            feed.LauncherSha256 = Get(launcher, "sha256") as string;
+            try { feed.LauncherSize = Convert.ToInt64(Get(launcher, "size") ?? 0); } catch (Exception) { }
         }
         return feed;
     }

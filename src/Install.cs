@@ -352,10 +352,10 @@ internal static class CopyUninstaller
     private static int Remove(string dir, string[] args, bool silent)
     {
         // Only the Pokédex's own folder, never whatever it happens to sit in.
-        bool windows = Launcher.SamePath(dir, Copies.InstallDir(false)) || Launcher.SamePath(dir, Copies.InstallDir(true));
+        bool defaultFolder = Launcher.SamePath(dir, Copies.InstallDir(false)) || Launcher.SamePath(dir, Copies.InstallDir(true));
         // An install folder that lost Pokedex.exe but still has its
         // uninstaller is still one to clear up.
-        bool old = !File.Exists(Path.Combine(dir, "Pokedex.exe")) && windows &&
+        bool old = !File.Exists(Path.Combine(dir, "Pokedex.exe")) && defaultFolder &&
                    (File.Exists(Path.Combine(dir, "Uninstall Pokédex.exe")) || File.Exists(Path.Combine(dir, "Uninstall Pokédex Beta.exe")));
         bool beta = Copies.IsBeta(dir) || Launcher.SamePath(dir, Copies.InstallDir(true));
         string title = beta ? "Pokédex Beta" : "Pokédex";
@@ -374,10 +374,10 @@ internal static class CopyUninstaller
 
         // A beta that doesn't replace the official Pokédex keeps its settings
         // in a profile of its own.
-        bool alsoBeta = beta && !Copies.Replaces(dir);
-        string profile = alsoBeta ? Copies.BetaDataDir : Copies.NormalDataDir;
+        bool ownProfile = beta && !Copies.Replaces(dir);
+        string profile = ownProfile ? Copies.BetaDataDir : Copies.NormalDataDir;
         // The settings only go when no other copy still uses that profile.
-        bool otherCopy = alsoBeta ? Copies.Find(true, dir).Any(f => !Copies.Replaces(f))
+        bool otherCopy = ownProfile ? Copies.Find(true, dir).Any(f => !Copies.Replaces(f))
                                   : Copies.Find(false, dir).Count > 0 || Copies.Find(true, dir).Any(Copies.Replaces);
         bool purge = !otherCopy && Directory.Exists(profile) &&
                      (silent ? Launcher.Has(args, "/purge")

@@ -78,9 +78,9 @@ static class LauncherUninstaller {
             try {
                 if (p.Id == self) continue;
                 string image = p.MainModule.FileName;
-                bool yes = Launcher.Inside(image, Launcher.InstallDir)
+                bool ours = Launcher.Inside(image, Launcher.InstallDir)
                     || (p.Id == launcherId && FileVersionInfo.GetVersionInfo(image).FileDescription == "Pokédex Launcher");
-                if (!yes) continue;
+                if (!ours) continue;
                 p.CloseMainWindow();                       // a WebView2 app answers this when its page is loaded
                 if (!p.WaitForExit(300000)) {
                     Launcher.Log("The launcher (" + p.Id + ") didn't close in five minutes, so it's ended");

@@ -30,9 +30,9 @@ internal class PokedexCopy {
             var p = RunningIn(folder);
             if (p != null) { p.Dispose(); running = folder; break; }
         }
-        var chosen = running != null;
+        var anyRunning = running != null;
         if (running == null) running = folders[0];
-        return new PokedexCopy { Beta = beta, Folder = running, Running = chosen,
+        return new PokedexCopy { Beta = beta, Folder = running, Running = anyRunning,
                                  Version = ReadVersion(running, beta), Uninstaller = FindUninstaller(running, beta) };
     }
 

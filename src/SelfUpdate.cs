@@ -35,11 +35,11 @@ static class SelfUpdate
         {
             for (int attempt = 1; attempt <= 2; attempt++)
             {
-                bool busy = false;
+                bool held = false;
                 foreach (string file in new[] { OldExe, NewExe })
                     try { if (File.Exists(file)) File.Delete(file); }
-                    catch (Exception) { busy = true; }
-                if (!busy) return;
+                    catch (Exception) { held = true; }
+                if (!held) return;
                 Thread.Sleep(15000);
             }
         });
